@@ -144,8 +144,8 @@ namespace Supervoid {
             base.OnRenderFrame(e);
 
             float[] levels = new float[512];
-            // A length of 512 requests a 1024-sample FFT from BASS, which fills 512 floats.
-            Bass.BASS_ChannelGetData(_stream, levels, 512);
+            // BASS_DATA_FFT1024 requests a 1024-sample FFT from BASS, which fills 512 floats.
+            Bass.BASS_ChannelGetData(_stream, levels, (int)BASSData.BASS_DATA_FFT1024);
             _row = bass_get_row(_stream);
             var time = _row / row_rate;
 
