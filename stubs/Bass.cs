@@ -149,9 +149,9 @@ namespace Un4seen.Bass {
             }
             for (int len = 2; len <= n; len <<= 1) {
                 double angle = -2 * Math.PI / len;
-                for (int i = 0; i < n; i += len) {
-                    for (int k = 0; k < len / 2; k++) {
-                        double wr = Math.Cos(angle * k), wi = Math.Sin(angle * k);
+                for (int k = 0; k < len / 2; k++) {
+                    double wr = Math.Cos(angle * k), wi = Math.Sin(angle * k);
+                    for (int i = 0; i < n; i += len) {
                         int a = i + k, b = i + k + len / 2;
                         double xr = re[b] * wr - im[b] * wi, xi = re[b] * wi + im[b] * wr;
                         re[b] = re[a] - xr; im[b] = im[a] - xi;
