@@ -28,7 +28,7 @@ namespace Supervoid {
         /// Rows advance at (100 / 60) * 8, about 13.33 rows per second, so row 80 is 6 seconds into
         /// the track.
         /// </summary>
-        const double row_rate = (double)(bpm / 60) * rpb;
+        const double row_rate = bpm / 60 * rpb;
         int _stream;
         double _row;
 
@@ -206,9 +206,9 @@ namespace Supervoid {
             GL.Uniform3(loc_noise, _noise.Count, ref _noise.ToArray()[0].X);
             GL.Uniform3(loc_cam, cam);
             GL.Uniform1(loc_time, (float)time);
-            GL.Uniform1(loc_fader, (float)fader);
-            GL.Uniform1(loc_pulse, (float)pulse);
-            GL.Uniform1(loc_distorter, (float)distorter);
+            GL.Uniform1(loc_fader, fader);
+            GL.Uniform1(loc_pulse, pulse);
+            GL.Uniform1(loc_distorter, distorter);
             // Only the first 10 of the 512 FFT values are sent, so the shader's levels array sees
             // only the lowest bins.
             GL.Uniform1(loc_levels, 10, ref levels[0]);
