@@ -57,7 +57,7 @@ namespace Supervoid {
         void bass_set_row(int d, int row) {
             // Rows are converted to seconds by dividing by row_rate, the inverse of bass_get_row,
             // so a seek to row 80 lands at 6 seconds.
-            System.Int64 pos = Bass.BASS_ChannelSeconds2Bytes(d, row / row_rate);
+            long pos = Bass.BASS_ChannelSeconds2Bytes(d, row / row_rate);
             Bass.BASS_ChannelSetPosition(d, pos, BASSMode.BASS_POS_BYTES);
         }
 
@@ -70,7 +70,7 @@ namespace Supervoid {
 
             // init sound engine
             if (!Bass.BASS_Init(-1/*default sound device*/, 44100/*sample frequency*/, BASSInit.BASS_DEVICE_DEFAULT/*flags*/, this.WindowInfo.Handle))
-                System.Windows.Forms.MessageBox.Show("Failed to init bass");
+                MessageBox.Show("Failed to init bass");
             _stream = Bass.BASS_StreamCreateFile("data/tune.mp3", 0, 0, BASSFlag.BASS_SAMPLE_FLOAT);
             //connect Bass to Device
             _device = new Device("data/sync", isPlayer);
