@@ -39,30 +39,30 @@ namespace Supervoid {
         }
         #endregion
 
-        double bass_get_row(int h) {
-            var p = Bass.BASS_ChannelGetPosition(h, BASSMode.BASS_POS_BYTES);
-            var t = Bass.BASS_ChannelBytes2Seconds(h, p);
+        double bass_get_row(int stream) {
+            var p = Bass.BASS_ChannelGetPosition(stream, BASSMode.BASS_POS_BYTES);
+            var t = Bass.BASS_ChannelBytes2Seconds(stream, p);
             // Returns a fractional row; track values are read at this position so keyframes
             // interpolate between rows.
             return t * row_rate;
         }
 
-        void bass_pause(int d, bool flag) {
-            if (flag)
-                Bass.BASS_ChannelPause(d);
+        void bass_pause(int stream, bool pause) {
+            if (pause)
+                Bass.BASS_ChannelPause(stream);
             else
-                Bass.BASS_ChannelPlay(d, false);
+                Bass.BASS_ChannelPlay(stream, false);
         }
 
-        void bass_set_row(int d, int row) {
+        void bass_set_row(int stream, int row) {
             // Rows are converted to seconds by dividing by row_rate, the inverse of bass_get_row,
             // so a seek to row 80 lands at 6 seconds.
-            long pos = Bass.BASS_ChannelSeconds2Bytes(d, row / row_rate);
-            Bass.BASS_ChannelSetPosition(d, pos, BASSMode.BASS_POS_BYTES);
+            long pos = Bass.BASS_ChannelSeconds2Bytes(stream, row / row_rate);
+            Bass.BASS_ChannelSetPosition(stream, pos, BASSMode.BASS_POS_BYTES);
         }
 
-        bool bass_is_playing(int d) {
-            return Bass.BASS_ChannelIsActive(d) == BASSActive.BASS_ACTIVE_PLAYING;
+        bool bass_is_playing(int stream) {
+            return Bass.BASS_ChannelIsActive(stream) == BASSActive.BASS_ACTIVE_PLAYING;
         }
 
         protected override void OnLoad(EventArgs e) {
